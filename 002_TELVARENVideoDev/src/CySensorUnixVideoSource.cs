@@ -1,0 +1,164 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace TELVAREN.VideoDev
+{
+    public class CySensorUnixVideoSource : VideoSource
+    {
+        #region QPCVideoDllImports
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern IntPtr createReference(bool debug);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern bool start(IntPtr ptr);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern bool stop(IntPtr ptr);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern bool connect(IntPtr ptr, int index);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern void setExposure(IntPtr ptr, int exposure);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern void setStoppedCallback(IntPtr ptr, IntPtr cb, IntPtr obj);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern bool isConnected(IntPtr ptr);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern void switchFilter(IntPtr r, bool b);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern void setCallback(IntPtr r, IntPtr cb, IntPtr obj);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static unsafe extern int saveEEPROM(IntPtr r, byte* data, int length);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static unsafe extern int loadEEPROM(IntPtr r, byte* data, int length);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern int getSensorCount(IntPtr r);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern IntPtr getImage(IntPtr r);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern bool setWindow(IntPtr r, int x, int y, int width, int height);
+
+        [DllImport("libcysensor", CallingConvention = CallingConvention.Cdecl)]
+        static extern bool setRobustMode(IntPtr r, int level);
+        #endregion
+
+        #region Members
+
+        protected static IntPtr Ref = IntPtr.Zero;
+
+        #endregion
+
+        #region Overrides
+
+        public override bool IsConnected
+        {
+            get
+            {
+                if (Ref == IntPtr.Zero)
+                    Ref = createReference(false);
+                return isConnected(Ref);
+            }
+        }
+
+        public override int Exposure
+        {
+            get
+            {
+                return base.Exposure;
+            }
+            set
+            {
+                base.Exposure = value;
+                setExposure(Ref, value);
+            }
+        }
+        #endregion
+
+        #region Methods
+
+        public CySensorUnixVideoSource(int index)
+        {
+            Index = index;
+        }
+
+        public static int SensorNum
+        {
+            get
+            {
+                if (Ref == IntPtr.Zero)
+                    Ref = createReference(false);
+                return getSensorCount(Ref);
+            }
+        }
+
+        public override void SwitchFilter(bool b)
+        {
+            switchFilter(Ref, b);
+        }
+
+        public override void Start()
+        {
+            Ref = createReference(false);
+            if (getSensorCount(Ref) > Index)
+            {
+                connect(Ref, Index);
+            }
+            else
+            {
+                throw new ApplicationException("No sensor connected!");
+            }
+            start(Ref);
+
+            ImageCb = ImageGrabbed;
+            setCallback(Ref, Marshal.GetFunctionPointerForDelegate(ImageCb), IntPtr.Zero);
+
+            SensStoppedCB = OnStopped;
+            setStoppedCallback(Ref, Marshal.GetFunctionPointerForDelegate(SensStoppedCB), IntPtr.Zero);
+
+            IsStarted = true;
+        }
+
+        public override void Stop()
+        {
+            if (!stop(Ref))
+            {
+                throw new ApplicationException("Disconnecting device was not successful!");
+            }
+            Ref = IntPtr.Zero;
+
+
+        }
+
+        protected override unsafe int LoadEEPROM(byte* data, int length)
+        {
+            return loadEEPROM(Ref, data, length);
+        }
+
+        protected override unsafe int SaveEEPROM(byte* data, int length)
+        {
+            return saveEEPROM(Ref, data, length);
+        }
+
+        public override bool SetWindow(int x, int y, int width, int height)
+        {
+            return base.SetWindow(x, y, width, height);
+        }
+
+        public override void SetRobustMode(RobustLevel level)
+        {
+        }
+
+        #endregion
+    }
+}

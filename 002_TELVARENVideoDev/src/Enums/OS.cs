@@ -1,0 +1,9 @@
+namespace TELVAREN.VideoDev.Enums
+{
+    internal enum OS
+    {
+        Windows = 0,
+        Unix,
+        Unknown
+    }
+}

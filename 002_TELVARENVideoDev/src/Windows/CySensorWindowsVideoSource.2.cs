@@ -1,0 +1,274 @@
+using System;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+using TELVAREN.VideoDev;
+using System.Text;
+using System.Management;
+using TELVAREN.Tools.Maths;
+using CYHIDDev;
+
+namespace TELVAREN.VideoDev.Windows
+{
+    public class CySensorWindowsVideoSource : VideoSource
+    {
+        [DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern IntPtr createReference();
+
+        [DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void deleteReference(IntPtr r);
+
+        [DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool initialize(IntPtr ptr, int num);
+
+        [DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool start(IntPtr ptr);
+
+        [DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool stop(IntPtr ptr);
+
+        [DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern void setStoppedCallback(IntPtr ptr, IntPtr cb, IntPtr obj);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		public static extern unsafe byte* getImage(IntPtr ptr);
+
+        [DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern void setExposure(IntPtr ptr, int exposure);
+
+        [DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern void releaseImage(IntPtr p);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void setCallback(IntPtr r, IntPtr callback, IntPtr obj);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		public static extern void switchFilter(IntPtr r, bool b);
+
+        [DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int saveEEPROM(IntPtr r, IntPtr data, int length);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		private static extern int loadEEPROM(IntPtr r, IntPtr data, int length);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		private static extern int getSensorCount();
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		private static extern void getName(IntPtr r, StringBuilder name);
+
+		[DllImport("AlignmentFilterLib.dll", CallingConvention = CallingConvention.Cdecl)]
+		private static extern void Process(IntPtr img);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		private static extern bool writeI2C(IntPtr r, byte addr, ushort value);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		private static extern bool isConnected(IntPtr ptr);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		private static extern bool setWindow(IntPtr r, int x, int y, int width, int height);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		private static extern void setRobustMode(IntPtr r, int level);
+
+		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
+		private static extern int getLastError(IntPtr r);
+
+		public override int LastError
+		{
+			get
+			{
+				return a == IntPtr.Zero ? 0 : getLastError(a);
+			}
+		}
+
+		public override bool IsConnected
+		{
+			get
+			{
+				if (a == IntPtr.Zero)
+					a = createReference();
+
+				return isConnected(a);
+			}
+		}
+
+		public override int Exposure
+		{
+			get
+			{
+				return base.Exposure;
+			}
+			set
+			{
+				base.Exposure = value;
+				SetExposure(value);
+			}
+		}
+
+		public override int Gain
+		{
+			get
+			{
+				return base.Gain;
+			}
+
+			set
+			{
+				base.Gain = value;
+			}
+		}
+
+        /**
+	 * The resulting frame's width.
+	 */
+        public override int FrameWidth
+        {
+			get
+			{
+				return 640;
+			}
+		}
+		
+        public static int SensorNum
+        {
+			get
+			{
+				if (VideoSource.UseAltEnumeration)
+					return Connection.NumUsbDeviceConnected("Solvenex Visual Touch Sensor 2.0");
+				else
+					return getSensorCount();
+			}
+		}
+
+		public CySensorWindowsVideoSource(int index)
+		{
+			IsStarted = false;
+			Index = index;
+		}
+
+		public string GetName()
+		{
+			StringBuilder s = new StringBuilder(100);
+			getName(a, s);
+			return s.ToString();
+		}
+
+		public override void Start()
+		{
+			if (SensorNum > Index)
+			{
+				a = createReference();
+				Console.WriteLine(" reference: " + a.ToString());
+				ImageCb = new ImageGrabbedCB(ImageGrabbed);
+				setCallback(a, Marshal.GetFunctionPointerForDelegate(ImageCb), IntPtr.Zero);
+
+				SensStoppedCB = new SensorStoppedCB(OnStopped);
+				setStoppedCallback(a, Marshal.GetFunctionPointerForDelegate(SensStoppedCB), IntPtr.Zero);
+
+				//now initialize our device
+				if (!initialize(a, Index))
+				{
+					throw new ApplicationException("Could not initialize the device.");
+				}
+
+				//start our device
+				if (!start(a))
+				{
+					throw new ApplicationException("Could not start the device.");
+				}
+				setExposure(a, 15);
+				IsStarted = true;
+                Console.WriteLine("Sensor started reference: " + a.ToString());
+			}
+		}
+
+		public override void Stop()
+		{
+			if (a != IntPtr.Zero && IsStarted)
+			{
+				//stop our device
+				if (!stop(a))
+				{
+					throw new ApplicationException("Disconnecting device was not successful!");
+				}
+			}
+		}
+
+        /// <summary>
+		/// Called when the video sensor has stopped
+		/// </summary>
+		/// <param name="p">The aborted reason</param>
+		protected override void OnStopped(IntPtr p)
+		{
+			IsStarted = false;
+			deleteReference(a);
+			base.OnStopped(p);
+		}
+
+		public unsafe IntPtr GetImage()
+		{
+			return new IntPtr(getImage(a));
+		}
+
+		public override void SwitchFilter(bool b)
+		{
+			if (a != IntPtr.Zero && IsStarted)
+				switchFilter(a, b);
+		}
+
+		public void SetExposure(int exp)
+		{
+			if (a != IntPtr.Zero && IsStarted)
+				setExposure(a, exp);
+		}
+
+		public static int GetCount()
+		{
+			return getSensorCount();
+		}
+
+		protected override unsafe int SaveEEPROM(byte* data, int length)
+		{
+            if (a != IntPtr.Zero && IsStarted)
+			    return saveEEPROM(a, new IntPtr(data), length);
+			else
+				return 0;
+		}
+
+		protected override unsafe int LoadEEPROM(byte* data, int length)
+		{
+            if (a != IntPtr.Zero && IsStarted)
+                return loadEEPROM(a, new IntPtr(data), length);
+			else
+				return 0;
+		}
+
+		public override bool WriteI2C(byte addr, ushort value)
+		{
+			if (a != IntPtr.Zero && IsStarted)
+				return writeI2C(a, addr, value);
+			else
+				return false;
+		}
+
+		public override bool SetWindow(int x, int y, int width, int height)
+		{
+			if (a != IntPtr.Zero && IsStarted)
+				return setWindow(a, x, y, width, height);
+			else
+				return false;
+		}
+
+        public override void SetRobustMode(RobustLevel level)
+        {
+            if (a != IntPtr.Zero && IsStarted)
+                setRobustMode(a, (int)level);
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate void ImageCallback(IntPtr img);
+
+        public delegate void NewImageHandler(object sender, IntPtr img);
+    }
+}
