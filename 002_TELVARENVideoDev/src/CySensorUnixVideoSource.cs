@@ -55,7 +55,8 @@ namespace TELVAREN.VideoDev
 
         #region Members
 
-        protected static IntPtr Ref = IntPtr.Zero;
+        protected IntPtr Ref = IntPtr.Zero;
+        static IntPtr CountRef = IntPtr.Zero;
 
         #endregion
 
@@ -96,9 +97,9 @@ namespace TELVAREN.VideoDev
         {
             get
             {
-                if (Ref == IntPtr.Zero)
-                    Ref = createReference(false);
-                return getSensorCount(Ref);
+                if (CountRef == IntPtr.Zero)
+                    CountRef = createReference(false);
+                return getSensorCount(CountRef);
             }
         }
 

@@ -50,8 +50,11 @@ namespace TELVAREN.VideoDev
         public VideoDevice GetById(int id)
         {
             VideoDevice[] devices = this.EnumerateAllDevices();
-            if (devices.Length > 0)
-                return devices[0];
+            foreach (VideoDevice d in devices)
+            {
+                if (d.ID == id)
+                    return d;
+            }
 
             return null;
 

@@ -1,7 +1,6 @@
 using System;
 using TELVAREN.VideoDev.Helper;
 using DirectShowLib;
-using TELVAREN.Tools.Media;
 using TELVAREN.VideoDev.Linux;
 
 namespace TELVAREN.VideoDev

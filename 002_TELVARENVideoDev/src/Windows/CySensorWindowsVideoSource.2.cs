@@ -5,7 +5,6 @@ using TELVAREN.VideoDev;
 using System.Text;
 using System.Management;
 using TELVAREN.Tools.Maths;
-using CYHIDDev;
 
 namespace TELVAREN.VideoDev.Windows
 {
@@ -73,6 +72,8 @@ namespace TELVAREN.VideoDev.Windows
 
 		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
 		private static extern int getLastError(IntPtr r);
+
+		private IntPtr a;
 
 		public override int LastError
 		{

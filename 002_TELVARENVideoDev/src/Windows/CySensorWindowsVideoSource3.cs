@@ -75,6 +75,8 @@ namespace TELVAREN.VideoDev.Windows {
         [DllImport("CySensor_v3.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void setTouchMode(IntPtr r, bool isTouch);
 
+        private IntPtr m_id;
+
         public override int LastError {
             get { return (m_id == IntPtr.Zero) ? 0 : getLastError(m_id); }
         }
