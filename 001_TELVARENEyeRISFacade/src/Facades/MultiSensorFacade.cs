@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TELVAREN.EyeRIS.Facade.Helpers;
-using TELVAREN.Tools.Base;
 using TELVAREN.Tools;
 using TELVAREN.VideoDev;
 using TELVAREN.Tools.Maths;

@@ -9,7 +9,8 @@ using System.Diagnostics;
 using TELVAREN.EyeRIS.Facade.Facades;
 using System.Security.Principal;
 using log4net;
-using TELVAREN_AutoType;
+using TELVAREN.VideoDev.Enums;
+using TELVAREN.VideoDev.Helper;
 
 namespace TELVAREN.EyeRIS.Facade.Helpers
 {
@@ -434,7 +435,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
                     {
                         double val;
                         bool number = ConvertToDouble(line, out line, out val);
-                        if (CurrentOS == OS.Linux || CurrentOS == OS.Other)
+                        if (CurrentOS == OS.Unix || CurrentOS == OS.Unknown)
                             line = line.Replace('\\','/');
                         switch (i)
                         {
@@ -628,7 +629,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
             //After that get the internal config base path of the selected camera, in order to load it:
             string config_path = this.InternalConfigBasePath + "/" + GlobalSettings.InternalConfigName;
             Console.WriteLine("Loading internal config from: " + config_path);
-            TELVAREN_AutoType.OS auto_type_os = OSHelper.GetCurrentOS();
+            OS auto_type_os = OSHelper.GetCurrentOS();
             if (File.Exists(config_path))
             {
                 i = 0;
@@ -642,7 +643,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
                         bool number = ConvertToDouble(line, out line, out val);
                         Console.WriteLine(" convert to double result: " + number + " for line: " + line);
 
-                        if (auto_type_os == OS.Linux || auto_type_os == OS.Other)
+                        if (auto_type_os == OS.Unix || auto_type_os == OS.Unknown)
                             line = line.Replace('\\','/');
                         switch (i)
                         {
@@ -1060,7 +1061,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
                 Console.WriteLine("File does not exist: " + config_path);
             }
 
-            return true;
+            return isExternalHid;
         }
         /// <summary>
         /// Load points from a string and convert into a list

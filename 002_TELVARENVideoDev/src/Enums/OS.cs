@@ -1,6 +1,6 @@
 namespace TELVAREN.VideoDev.Enums
 {
-    internal enum OS
+    public enum OS
     {
         Windows = 0,
         Unix,

@@ -4,7 +4,7 @@ namespace TELVAREN.VideoDev.Helper
 {
     using TELVAREN.VideoDev.Enums;  
 
-    class OSHelper
+    public class OSHelper
     {
         public static OS GetCurrentOS()
         {
