@@ -9,8 +9,8 @@ namespace TELVAREN.EyeRIS.Facade
 
     public enum BlobAction : int
     {
-        DOWN = 0,
-        MOVE = 2,
-        UP = 1
+        Down = 0,
+        Move = 2,
+        Up = 1
     }
 }

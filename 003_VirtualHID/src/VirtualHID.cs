@@ -88,15 +88,16 @@ namespace VirtualHID
         public void ForwardToHid(int id, double x, double y, InputType type, TELVAREN.EyeRIS.Facade.BlobAction state, bool alt)
         {
             double OffsetCorrXShift = 0;
-            if (TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrXShiftRatio > 0.1)
+            double XShiftRatio = (ScreenWidth / 2) - x < 0 ? TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrXShiftRatioRight : TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrXShiftRatioLeft;
+            if (XShiftRatio > 0.1)
             {
                 if ((ScreenWidth / 2) - x < 0)
                 {
-                    OffsetCorrXShift = (ScreenWidth / 2) + (x - (ScreenWidth / 2)) * (TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrXShiftRatio);
+                    OffsetCorrXShift = (ScreenWidth / 2) + (x - (ScreenWidth / 2)) * (XShiftRatio);
                 }
                 else
                 {
-                    OffsetCorrXShift = (ScreenWidth / 2) - ((ScreenWidth / 2) - x) * (TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrXShiftRatio);
+                    OffsetCorrXShift = (ScreenWidth / 2) - ((ScreenWidth / 2) - x) * (XShiftRatio);
                 }
                 x = (int)OffsetCorrXShift;
 
@@ -105,15 +106,16 @@ namespace VirtualHID
 
 
             double OffsetCorrYShift = 0;
-            if (TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrYShiftRatio > 0.1)
+            double YShiftRatio = (ScreenHeight / 2) - y < 0 ? TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrYShiftRatioBottom : TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrYShiftRatioTop;
+            if (YShiftRatio > 0.1)
             {
                 if ((ScreenHeight / 2) - y < 0)
                 {
-                    OffsetCorrYShift = (ScreenHeight / 2) + (y - (ScreenHeight / 2)) * (TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrYShiftRatio);
+                    OffsetCorrYShift = (ScreenHeight / 2) + (y - (ScreenHeight / 2)) * (YShiftRatio);
                 }
                 else
                 {
-                    OffsetCorrYShift = (ScreenHeight / 2) - ((ScreenHeight / 2) - y) * (TELVAREN.EyeRIS.Facade.Helpers.GlobalSettings.GetInstance().OffSetCorrYShiftRatio);
+                    OffsetCorrYShift = (ScreenHeight / 2) - ((ScreenHeight / 2) - y) * (YShiftRatio);
                 }
                 y = (int)OffsetCorrYShift;
             }
