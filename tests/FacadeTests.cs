@@ -14,16 +14,6 @@ namespace Tests
 {
     public class FacadeTests
     {
-        class Notifier : IResolutionChangeNotifier
-        {
-            public event ResolutionChangedHandler ResolutionChanged;
-
-            public void Change(int w, int h)
-            {
-                ResolutionChanged(this, new ResolutionChangedEventArgs(w, h));
-            }
-        }
-
         class Progress : IProgressIndicator
         {
             public void SetProgress(int p) { }
@@ -40,6 +30,7 @@ namespace Tests
             {
                 f.SetCalibration(0, Frames.Calibration("track", 0));
                 f.IsCalibrated = true;
+                new FPSGenerator(f);
             }, frames);
 
             Assert.Equal(new[] { "DOWN 0 110 107", "MOVE 0 121 107", "MOVE 0 132 107", "UP 0 132 107" }, events);
@@ -127,7 +118,7 @@ namespace Tests
             GlobalSettings s = Frames.Settings();
             ECalibration saved = Frames.Calibration("saved", 0.5);
             saved.Save();
-            var notifier = new Notifier();
+            var notifier = new Frames.Notifier();
             var loaded = new ECalibration("saved", 800, 600, notifier);
 
             Assert.True(loaded.Load());
@@ -191,6 +182,9 @@ namespace Tests
                     Assert.Equal(752, f.Width);
                     Assert.Equal(768, f.Height);
                     Assert.Equal(0, f.LastError);
+                    f.SwitchFilter(true);
+                    f.SetLaser(true);
+                    f.SetLaserDemoMode(false);
                 }, Frames.Dark(3), Frames.Dark(3));
             }
             finally
@@ -388,6 +382,27 @@ namespace Tests
             {
                 Directory.SetCurrentDirectory(cwd);
             }
+        }
+
+        [Fact]
+        public unsafe void HelpersConvertAndHash()
+        {
+            Assert.Equal("900150983cd24fb0d6963f7d28e17f72", Md5Helper.GetMd5Hash("abc"));
+            Assert.Equal(new[] { 1.0, 2, 3, 4 }, TypeConverter.VectorsToOneDimArray(new List<EVector> { new EVector(1, 2), new EVector(3, 4) }));
+            double[] values = { 1, 2, 3, 4, 5, 6, 7, 8 };
+            fixed (double* p = values)
+            {
+                List<List<EVector>> polys = PointerParseHelper.PointerVectorArrayToListList(p, 8, 2);
+                Assert.Equal(2, polys.Count);
+                Assert.Equal(7, polys[1][1].X);
+                Assert.Equal(8, polys[1][1].Y);
+            }
+            var data = new UndistortionData();
+            var list = Enumerable.Range(0, UndistortionData.FullSize).Select(i => (double)i).ToList();
+            data.Load(list);
+            Assert.Equal(list, data.ToList());
+            Assert.Equal(5, data.Intrinsics[1, 2]);
+            Assert.Throws<ApplicationException>(() => data.Load(list.Take(3).ToList()));
         }
 
         [Fact]

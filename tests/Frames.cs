@@ -57,6 +57,16 @@ namespace Tests
             return dirs;
         }
     
+        public class Notifier : IResolutionChangeNotifier
+        {
+            public event ResolutionChangedHandler ResolutionChanged;
+
+            public void Change(int w, int h)
+            {
+                ResolutionChanged(this, new ResolutionChangedEventArgs(w, h));
+            }
+        }
+
         static bool Configured;
 
         /// <summary>The settings, with their folder in a temporary one.</summary>

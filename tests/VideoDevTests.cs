@@ -108,6 +108,15 @@ namespace Tests
             Assert.False(source.SetWindow(0, 0, 0, 480));
             source.Exposure = 120;
             Assert.Equal(120, source.Exposure);
+            source.SwitchFilter(true);
+            source.SetRobustMode(RobustLevel.VeryRobust);
+            source.SetBinning(2, 2);
+            source.setMinWindow(320, 240);
+            source.setLaser(true);
+            source.setTouchMode(true);
+            Assert.False(source.WriteI2C(0x10, 1));
+            Assert.Equal(-1, source.GetBatchId());
+            Assert.Equal(0, source.LastError);
             source.Stop();
         }
 

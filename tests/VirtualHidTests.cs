@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using TELVAREN.EyeRIS.Facade;
-using TELVAREN.EyeRIS.Facade.Facades;
 using TELVAREN.EyeRIS.Facade.Helpers;
 using VirtualHID;
 using Xunit;
@@ -10,22 +9,12 @@ namespace Tests
 {
     public class VirtualHidTests
     {
-        class Screen : IResolutionChangeNotifier
-        {
-            public event ResolutionChangedHandler ResolutionChanged;
-
-            public void Change(int w, int h)
-            {
-                ResolutionChanged(this, new ResolutionChangedEventArgs(w, h));
-            }
-        }
-
-        static string[] Reports(Action<HidDriver, Screen> send)
+        static string[] Reports(Action<HidDriver, Frames.Notifier> send)
         {
             GlobalSettings s = Frames.Settings();
             string log = Path.Combine(Frames.TempFolder(), "hid.log");
             Environment.SetEnvironmentVariable("MULTIHID_LOG", log);
-            var screen = new Screen();
+            var screen = new Frames.Notifier();
             var hid = new HidDriver(screen, 1600, 1200);
             try
             {
