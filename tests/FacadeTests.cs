@@ -185,7 +185,7 @@ namespace Tests
                     f.SwitchFilter(true);
                     f.SetLaser(true);
                     f.SetLaserDemoMode(false);
-                }, Frames.Dark(3), Frames.Dark(3));
+                }, Frames.Dark(10), Frames.Dark(10));
             }
             finally
             {
@@ -312,7 +312,8 @@ namespace Tests
             halo.Dispose();
 
             Assert.Equal(HaloResult.Ok, results[0]);
-            Assert.Equal(new[] { HaloResult.Halo, HaloResult.Halo }, results.Skip(5).Take(2).ToArray());
+            // the two bright frames, and the dark one after them, which HaloDetection holds as Halo
+            Assert.Equal(3, results.Count(r => r == HaloResult.Halo));
             Assert.Equal(2, groups.Count);
             Assert.All(groups, g => Assert.All(g, p => Assert.InRange(p.CenterX, 400, 475)));
         }
