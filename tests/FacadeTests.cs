@@ -25,15 +25,18 @@ namespace Tests
         public void TracksATouchInScreenCoordinatesOnceCalibrated()
         {
             var frames = Frames.Join(Frames.Dark(5), Frames.Spot(1, 100, 100), Frames.Spot(1, 110, 100), Frames.Spot(1, 120, 100), Frames.Dark(2));
+            var sizes = new List<int>();
 
             List<string> events = Frames.Track(f =>
             {
+                f.ProcessingTime += (o, d) => sizes.Add(d.Framesize);
                 f.SetCalibration(0, Frames.Calibration("track", 0));
                 f.IsCalibrated = true;
                 new FPSGenerator(f);
             }, frames);
 
             Assert.Equal(new[] { "DOWN 0 110 107", "MOVE 0 121 107", "MOVE 0 132 107", "UP 0 132 107" }, events);
+            Assert.Equal(Enumerable.Repeat(752 * 768, frames.Count), sizes);
         }
 
         [Fact]
