@@ -42,48 +42,30 @@ namespace Tests
         [Fact]
         public void SendsATouchSeenByTwoSensorsAtTheirOverlapOnce()
         {
-            GlobalSettings s = Frames.Settings();
-            s.IsEBEnabled = true;
-            try
-            {
-                // sensor 0 sees the touch at the right edge of its half, sensor 1 a frame later at the left edge of its own
-                var left = Frames.Join(Frames.Dark(5), Frames.Spot(3, 690, 300), Frames.Dark(3));
-                var right = Frames.Join(Frames.Dark(6), Frames.Spot(3, 10, 300), Frames.Dark(2));
+            // sensor 0 sees the touch at the right edge of its half, sensor 1 a frame later at the left edge of its own
+            var left = Frames.Join(Frames.Dark(5), Frames.Spot(3, 690, 300), Frames.Dark(3));
+            var right = Frames.Join(Frames.Dark(6), Frames.Spot(3, 10, 300), Frames.Dark(2));
 
-                List<string> events = Frames.Track(f =>
-                {
-                    f.SetCalibration(0, Frames.Calibration("left", 0));
-                    f.SetCalibration(1, Frames.Calibration("right", 0.9375));
-                    f.IsCalibrated = true;
-                }, left, right);
-
-                Assert.Single(events, e => e.StartsWith("DOWN"));
-                Assert.Single(events, e => e.StartsWith("UP"));
-                Assert.All(events, e => Assert.Contains(" 0 ", e));
-            }
-            finally
+            List<string> events = Frames.TrackTwo(f =>
             {
-                s.IsEBEnabled = false;
-            }
+                f.SetCalibration(0, Frames.Calibration("left", 0));
+                f.SetCalibration(1, Frames.Calibration("right", 0.9375));
+                f.IsCalibrated = true;
+            }, left, right);
+
+            Assert.Single(events, e => e.StartsWith("DOWN"));
+            Assert.Single(events, e => e.StartsWith("UP"));
+            Assert.All(events, e => Assert.Contains(" 0 ", e));
         }
 
         [Fact]
         public void KeepsBlobIdsApartPerSensor()
         {
-            GlobalSettings s = Frames.Settings();
-            s.IsEBEnabled = true;
-            try
-            {
-                var frames = Frames.Join(Frames.Dark(5), Frames.Spot(2, 300, 300), Frames.Dark(1));
+            var frames = Frames.Join(Frames.Dark(5), Frames.Spot(2, 300, 300), Frames.Dark(1));
 
-                List<string> events = Frames.Track(null, frames, frames);
+            List<string> events = Frames.TrackTwo(null, frames, frames);
 
-                Assert.Equal(new[] { "DOWN 0", "DOWN 100" }, events.Where(e => e.StartsWith("DOWN")).Select(e => e.Substring(0, e.IndexOf(' ', 5))).OrderBy(e => e));
-            }
-            finally
-            {
-                s.IsEBEnabled = false;
-            }
+            Assert.Equal(new[] { "DOWN 0", "DOWN 100" }, events.Where(e => e.StartsWith("DOWN")).Select(e => e.Substring(0, e.IndexOf(' ', 5))).OrderBy(e => e));
         }
 
         [Fact]
@@ -169,31 +151,22 @@ namespace Tests
         [Fact]
         public void DrivesEachSensorThroughTheFacade()
         {
-            GlobalSettings s = Frames.Settings();
-            s.IsEBEnabled = true;
-            try
+            Frames.TrackTwo(f =>
             {
-                Frames.Track(f =>
-                {
-                    f.Exposure = 77;
-                    Assert.Equal(77, f.Exposure);
-                    f.SetSettings(new ESensorSettings { Exposure = 50, Gain = 3 });
-                    Assert.Equal(50, f.Exposure);
-                    Assert.Equal(3, f.Gain);
-                    Assert.True(f.IsConnected);
-                    Assert.True(f.IsRunning);
-                    Assert.Equal(752, f.Width);
-                    Assert.Equal(768, f.Height);
-                    Assert.Equal(0, f.LastError);
-                    f.SwitchFilter(true);
-                    f.SetLaser(true);
-                    f.SetLaserDemoMode(false);
-                }, Frames.Dark(10), Frames.Dark(10));
-            }
-            finally
-            {
-                s.IsEBEnabled = false;
-            }
+                f.Exposure = 77;
+                Assert.Equal(77, f.Exposure);
+                f.SetSettings(new ESensorSettings { Exposure = 50, Gain = 3 });
+                Assert.Equal(50, f.Exposure);
+                Assert.Equal(3, f.Gain);
+                Assert.True(f.IsConnected);
+                Assert.True(f.IsRunning);
+                Assert.Equal(752, f.Width);
+                Assert.Equal(768, f.Height);
+                Assert.Equal(0, f.LastError);
+                f.SwitchFilter(true);
+                f.SetLaser(true);
+                f.SetLaserDemoMode(false);
+            }, Frames.Dark(10), Frames.Dark(10));
         }
 
         [Fact]

@@ -114,6 +114,21 @@ namespace Tests
             return events;
         }
 
+        /// <summary>Track with two sensors, both started (IsEBEnabled).</summary>
+        public static List<string> TrackTwo(Action<MultiSensorFacade> prepare, IList<byte[]> first, IList<byte[]> second)
+        {
+            GlobalSettings s = Settings();
+            s.IsEBEnabled = true;
+            try
+            {
+                return Track(prepare, first, second);
+            }
+            finally
+            {
+                s.IsEBEnabled = false;
+            }
+        }
+
         public static List<byte[]> Repeat(int count, byte[] frame)
         {
             var frames = new List<byte[]>();
