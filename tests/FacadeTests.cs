@@ -59,6 +59,19 @@ namespace Tests
         }
 
         [Fact]
+        public void TracksTouchesSeenByTwoSensorsAtTheSameFrames()
+        {
+            var frames = Frames.Dark(4);
+            for (int i = 0; i < 74; i++)
+                frames = Frames.Join(frames, Frames.Spot(2, 300, 300), Frames.Dark(2));
+
+            List<string> events = Frames.TrackTwo(null, frames, frames);
+
+            Assert.Equal(148, events.Count(e => e.StartsWith("DOWN")));
+            Assert.Equal(148, events.Count(e => e.StartsWith("UP")));
+        }
+
+        [Fact]
         public void KeepsBlobIdsApartPerSensor()
         {
             var frames = Frames.Join(Frames.Dark(5), Frames.Spot(2, 300, 300), Frames.Dark(1));
@@ -209,11 +222,19 @@ namespace Tests
         }
 
         [Fact]
-        public void EmulatesAClick()
+        public void EmulatesAClickOnTheSensorWhosePointItIs()
         {
-            List<string> events = Frames.Track(f => f.EmulateClick(300, 200), Frames.Dark(1));
+            List<string> events = Frames.TrackTwo(f =>
+            {
+                f.EmulateClick(300, 200);
+                f.SetCalibration(0, Frames.Calibration("left", 0));
+                f.SetCalibration(1, Frames.Calibration("right", 1));
+                f.IsCalibrated = true;
+                f.EmulateClick(300, 200);
+                f.EmulateClick(1100, 200);
+            }, Frames.Dark(1), Frames.Dark(1));
 
-            Assert.Equal(new[] { "DOWN 0 300 200", "UP 0 300 200" }, events);
+            Assert.Equal(new[] { "DOWN 0 300 200", "UP 0 300 200", "DOWN 0 300 200", "UP 0 300 200", "DOWN 100 1100 200", "UP 100 1100 200" }, events);
         }
 
         [Fact]

@@ -96,11 +96,13 @@ namespace Tests
             source.Stop();
         }
 
-        [Fact]
-        public void DrivesAStartedSensor()
+        [Theory]
+        [InlineData(DeviceModel.E2, 1024)]
+        [InlineData(DeviceModel.E3, 752)]
+        public void DrivesAStartedSensor(DeviceModel model, int width)
         {
-            Frames.Sensors(752, 768, new List<byte[]> { new byte[752 * 768] });
-            VideoSource.Model = DeviceModel.E3;
+            Frames.Sensors(width, 768, new List<byte[]> { new byte[width * 768] });
+            VideoSource.Model = model;
             VideoSource source = VideoSource.Connect(0);
             source.Start();
 

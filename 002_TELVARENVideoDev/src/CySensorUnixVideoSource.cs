@@ -153,11 +153,12 @@ namespace TELVAREN.VideoDev
 
         public override bool SetWindow(int x, int y, int width, int height)
         {
-            return base.SetWindow(x, y, width, height);
+            return setWindow(Ref, x, y, width, height);
         }
 
         public override void SetRobustMode(RobustLevel level)
         {
+            setRobustMode(Ref, (int)level);
         }
 
         #endregion

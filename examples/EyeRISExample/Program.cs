@@ -27,6 +27,11 @@ namespace EyeRISExample
         static void Main(string[] args)
         {
             VideoSource.Model = args.Length > 0 ? (DeviceModel)Enum.Parse(typeof(DeviceModel), args[0]) : DeviceModel.E3;
+            if (VideoSource.SensorNum == 0)
+            {
+                Console.WriteLine("No sensor found");
+                return;
+            }
             var screen = new Screen();
             var hid = new HidDriver(screen, Screen.Width, Screen.Height);
             var facade = new MultiSensorFacade();

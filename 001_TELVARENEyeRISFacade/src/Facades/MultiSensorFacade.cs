@@ -6,6 +6,7 @@ using TELVAREN.Tools;
 using TELVAREN.VideoDev;
 using TELVAREN.Tools.Maths;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using TELVAREN.EyeRIS.Facade;
 
 namespace TELVAREN.EyeRIS.Facade.Facades
@@ -448,6 +449,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
             OnRawBlobs(args);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Sensor_BlobUp(object sender, BlobEventArgs args)
         {
             IBlobEmitter s = (sender as IBlobEmitter);
@@ -500,6 +502,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
             
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Sensor_BlobMove(object sender, BlobEventArgs args)
         {
             IBlobEmitter s = (sender as IBlobEmitter);
@@ -549,6 +552,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
         }
 
         
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Sensor_BlobDown(object sender, BlobEventArgs args)
         {
             IBlobEmitter s = (sender as IBlobEmitter);
