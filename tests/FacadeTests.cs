@@ -40,6 +40,20 @@ namespace Tests
         }
 
         [Fact]
+        public void CountsTheMovesOfTheLastSecond()
+        {
+            Frames.Settings();
+            var fps = new FPSGenerator(new MultiSensorFacade());
+            for (int i = 0; i < 30; i++)
+            {
+                fps.Push(new EVector(i, 0));
+                Thread.Sleep(40);
+            }
+
+            Assert.InRange(fps.Fps, 10, 30);
+        }
+
+        [Fact]
         public void SendsATouchSeenByTwoSensorsAtTheirOverlapOnce()
         {
             // sensor 0 sees the touch at the right edge of its half, sensor 1 a frame later at the left edge of its own
@@ -342,12 +356,21 @@ namespace Tests
             GlobalSettings s = Frames.Settings();
             try
             {
-                bool bright = true, dark = false;
-                Frames.Track(f => bright = new AmbientLightChecker(f, new Progress(), 800, 600).Start(), Frames.Spot(200, 300, 300));
-                s.UseCbgs = true;
-                Frames.Track(f => dark = new AmbientLightChecker(f, new Progress(), 800, 600).Start(), Frames.Dark(60));
+                bool bright = true, dark = false, restored = false;
+                int frames = 0;
+                Frames.Track(f =>
+                {
+                    f.ProcessingTime += (o, d) => Interlocked.Increment(ref frames);
+                    var checker = new AmbientLightChecker(f, new Progress(), 800, 600);
+                    bright = checker.Start();
+                    restored = s.UseCbgs;
+                    for (int i = 0; i < 500 && frames <= 200; i++)
+                        Thread.Sleep(20);
+                    dark = checker.Start();
+                }, Frames.Join(Frames.Spot(200, 300, 300), Frames.Dark(100)));
 
                 Assert.False(bright);
+                Assert.True(restored);
                 Assert.True(dark);
             }
             finally

@@ -55,6 +55,7 @@ namespace TELVAREN.EyeRIS.Facade
             if (Emitter != null)
             {
                 IsBlob = false;
+                NoDisturbance = true;
 
                 for (int x = 0; x < 80; x++)
                 {
@@ -84,6 +85,11 @@ namespace TELVAREN.EyeRIS.Facade
                     Thread.Sleep(10);
                 }
                 Console.WriteLine("No Disturbance found: " + NoDisturbance);
+                if (cbgsFlag)
+                {
+                    GlobalSettings.GetInstance().UseCbgs = true;
+                    Emitter.UpdateEngineParams(true);
+                }
                 return NoDisturbance;
             }
             else

@@ -23,6 +23,7 @@ namespace TELVAREN.EyeRIS.Facade
         #region Variables
 
         private IntPtr Ref;
+        readonly object NativeLock = new object(); // one native call at a time on Ref
         int SensorIdx;
         IBlobEmitter Emitter;
         public event HaloDetectionEventHandler HaloDetected;
@@ -42,7 +43,9 @@ namespace TELVAREN.EyeRIS.Facade
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += delegate
             {
-                HaloDetection_SetCalibration(Ref, srcd, dstd, srcd.Length, (int)calib.ScreenWidth, (int)calib.ScreenHeight, calib.H);
+                lock (NativeLock)
+                    if (Ref != IntPtr.Zero)
+                        HaloDetection_SetCalibration(Ref, srcd, dstd, srcd.Length, (int)calib.ScreenWidth, (int)calib.ScreenHeight, calib.H);
             };
             bw.RunWorkerAsync();
             emitter.RawData += new RawDataEventHandler(Emitter_RawData);
@@ -104,11 +107,13 @@ namespace TELVAREN.EyeRIS.Facade
         public void SetMaskedPoints(List<EVector> lpoints)
         {
             double[] points = TypeConverter.VectorsToOneDimArray(lpoints);
-            HaloDetection_SetMaskedPoints(Ref, points, lpoints.Count);
+            lock (NativeLock)
+                HaloDetection_SetMaskedPoints(Ref, points, lpoints.Count);
         }
 
         unsafe void Emitter_RawData(object sender, RawDataEventArgs args)
         {
+            lock (NativeLock)
             if ((Ref != IntPtr.Zero) && (args.CamIndex == SensorIdx))
             {
                 bool wasAdapted = false;
@@ -166,8 +171,11 @@ namespace TELVAREN.EyeRIS.Facade
         public void Dispose()
         {
             Emitter.RawData -= new RawDataEventHandler(Emitter_RawData);
-            HaloDetection_Destroy(Ref);
-            Ref = IntPtr.Zero;
+            lock (NativeLock)
+            {
+                HaloDetection_Destroy(Ref);
+                Ref = IntPtr.Zero;
+            }
         }
 
         #endregion

@@ -248,7 +248,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                 DestinationPointsLoadedEventHandler(this, null);
         }
 
-        public void Save()
+        public bool Save()
         {
             string saveName = "";
             try
@@ -278,7 +278,9 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                 log.Debug("Path: " + saveName);
                 log.Debug(ex.Message);
                 log.Debug(ex.StackTrace);
+                return false;
             }
+            return true;
         }
 
         public bool Load()

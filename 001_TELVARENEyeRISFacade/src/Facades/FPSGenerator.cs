@@ -9,16 +9,25 @@ namespace TELVAREN.EyeRIS.Facade.Facades
         EVector Buffer;
         int FrameCount;
         System.DateTime Stamp;
+        Timer Clock;
+
+        /// <summary>
+        /// The moves counted in the last second.
+        /// </summary>
+        public int Fps;
 
         public FPSGenerator(IBlobEmitter emitter)
         {
             Stamp = System.DateTime.Now;
             emitter.BlobMove += new BlobEventHandler(emitter_BlobMove);
-            var t = new Timer() { Interval = 1000 };
-            t.Elapsed += delegate
+            Clock = new Timer() { Interval = 1000 };
+            Clock.Elapsed += delegate
             {
+                Fps = FrameCount;
                 FrameCount = 0;
+                Stamp = System.DateTime.Now;
             };
+            Clock.Start();
         }
 
         void emitter_BlobMove(object sender, BlobEventArgs args)
@@ -39,6 +48,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
             double delta = (System.DateTime.Now - Stamp).TotalMilliseconds;
             if (delta >= 1000)
             {
+                Fps = FrameCount;
                 FrameCount = 0;
                 Stamp = System.DateTime.Now;
             }

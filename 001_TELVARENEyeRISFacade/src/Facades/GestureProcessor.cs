@@ -30,26 +30,26 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                 {
                     case BlobGesture.DOWNGSWIPE:
                         IsGesture = true;
-                        Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_ToDesktop.exe");
+                        Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_ToDesktop.exe")?.Dispose();
                         break;
                     case BlobGesture.UPGSWIPE:
                         IsGesture = true;
-                        Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_ToCanvas.exe");
+                        Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_ToCanvas.exe")?.Dispose();
                         break;
                     case BlobGesture.RIGHTGSWIPE:
                         IsGesture = true;
-                        Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_EraseAll.exe");
+                        Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_EraseAll.exe")?.Dispose();
                         break;
                     case BlobGesture.ERASE:
                         IsGesture = true;
-                        Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_Eraser.exe");
+                        Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_Eraser.exe")?.Dispose();
                         IsEraser = true;
                         break;
                     default:
                         if(this.IsEraser)
                         {
                             IsEraser = false;
-                            Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_Pen.exe");
+                            Process.Start(Directory.GetCurrentDirectory() + "/SDK/IntelliSpace/IntelliSpace_SDK_Pen.exe")?.Dispose();
                         }
                         break;
                     

@@ -137,7 +137,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                 {
                 	ex += IB.Exposure;
                 }
-                return (int)(ex / Sensors.Count);
+                return Sensors.Count > 0 ? (int)(ex / Sensors.Count) : 0;
             }
             set
             {
@@ -157,7 +157,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                 {
                 	ex += IB.Gain;
                 }
-                return (int)(ex / Sensors.Count);
+                return Sensors.Count > 0 ? (int)(ex / Sensors.Count) : 0;
             }
             set
             {

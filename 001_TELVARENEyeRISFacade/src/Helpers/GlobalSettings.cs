@@ -618,11 +618,14 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
                 this._CpuState = CpuMode.EnableCpuIdle;                       
             }
    
-            this.InternalConfigBasePath = "Lens/" + Model + "/" + InternalConfigBasePath; //Now this one has all the internal config path set up.
-
-            if (this.InternalConfigSubFolder != "" && Model == EDeviceModel.E3)
+            if (File.Exists(GlobalSettings.LensConfigName)) //without a lens config the path stays as it was
             {
-                this.InternalConfigBasePath = this.InternalConfigBasePath + "/" + this.InternalConfigSubFolder;                
+                this.InternalConfigBasePath = "Lens/" + Model + "/" + InternalConfigBasePath; //Now this one has all the internal config path set up.
+
+                if (this.InternalConfigSubFolder != "" && Model == EDeviceModel.E3)
+                {
+                    this.InternalConfigBasePath = this.InternalConfigBasePath + "/" + this.InternalConfigSubFolder;                
+                }
             }
             
             Console.WriteLine("Internal config base path from the lens config is: " + this.InternalConfigBasePath);

@@ -42,7 +42,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
                     while ((line = sw.ReadLine()) != null)
                     {
                         double currentValue;
-                        if (Double.TryParse(line.Replace(",", ".").Trim(), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out currentValue))
+                        if (Double.TryParse(line.Replace(",", ".").Trim(), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out currentValue))
                         {
                             if (counter % 2 == 0)
                             {
@@ -88,7 +88,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
                 {
                     double currentValue;
 
-                    if (Double.TryParse(line.Replace(",", ".").Trim(), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out currentValue))
+                    if (Double.TryParse(line.Replace(",", ".").Trim(), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out currentValue))
                     {
                         result.Add(currentValue);
                     }
