@@ -136,13 +136,15 @@ namespace TELVAREN.VideoDev
             Ref = createReference(false);
             if (getSensorCount(Ref) > Index)
             {
-                connect(Ref, Index);
+                if (!connect(Ref, Index))
+                    throw new ApplicationException("Could not connect the device.");
             }
             else
             {
                 throw new ApplicationException("No sensor connected!");
             }
-            start(Ref);
+            if (!start(Ref))
+                throw new ApplicationException("Could not start the device.");
 
             ImageCb = ImageGrabbed;
             setCallback(Ref, Marshal.GetFunctionPointerForDelegate(ImageCb), IntPtr.Zero);

@@ -37,7 +37,7 @@ namespace TELVAREN.VideoDev
                             break;
 
                         case DeviceModel.E3:
- 
+                        case DeviceModel.E4:
                             source = new Windows.CySensorWindowsVideoSource3(index);
                             break;
 

@@ -64,7 +64,7 @@ namespace TELVAREN.VideoDev.Linux
             {
                 int min = GetPropertyValue(propId, Enums.PropertyType.Minimum);
                 int max = GetPropertyValue(propId, Enums.PropertyType.Maximum);
-                val = (int)(((double)(val - min) / (double)(max - min)) * 1000.0);
+                val = max > min ? (int)(((double)(val - min) / (double)(max - min)) * 1000.0) : 0;
 
             }
 

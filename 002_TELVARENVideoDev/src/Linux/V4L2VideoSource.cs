@@ -33,16 +33,23 @@ namespace TELVAREN.VideoDev.Linux
         public V4L2VideoSource(VideoDevice dev, ColorSpace color)
         {
             Config = open_device(dev.Path);
-            if (Config.ToInt32() == -1)
+            if (Config == new IntPtr(-1))
                 throw new ApplicationException("Could not open device!");
                 
             int sc = init_device(Config, 640, 480);
             if (sc == -1)
+            {
+                close_device(Config);
                 throw new ApplicationException("Could not initialize device.");
+            }
 
             sc = start_capturing(Config);
             if (sc == -1)
+            {
+                uninit_device(Config);
+                close_device(Config);
                 throw new ApplicationException("Could not start capturing from device. Disconnect all video devices.");
+            }
         }
 
         public int GetWidth()
@@ -72,12 +79,9 @@ namespace TELVAREN.VideoDev.Linux
 
         public void Dispose()
         {
-            int sc = stop_capturing(Config);
-            if (sc != -1)
-            {
-                uninit_device(Config);
-                close_device(Config);
-            }
+            stop_capturing(Config);
+            uninit_device(Config);
+            close_device(Config);
         }
 
         public IntPtr GetImage()

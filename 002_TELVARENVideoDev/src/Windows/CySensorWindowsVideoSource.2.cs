@@ -159,7 +159,8 @@ namespace TELVAREN.VideoDev.Windows
 		{
 			if (SensorNum > Index)
 			{
-				a = createReference();
+				if (a == IntPtr.Zero)
+					a = createReference();
 				Console.WriteLine(" reference: " + a.ToString());
 				ImageCb = new ImageGrabbedCB(ImageGrabbed);
 				setCallback(a, Marshal.GetFunctionPointerForDelegate(ImageCb), IntPtr.Zero);
@@ -170,15 +171,20 @@ namespace TELVAREN.VideoDev.Windows
 				//now initialize our device
 				if (!initialize(a, Index))
 				{
+					deleteReference(a);
+					a = IntPtr.Zero;
 					throw new ApplicationException("Could not initialize the device.");
 				}
 
 				//start our device
 				if (!start(a))
 				{
+					deleteReference(a);
+					a = IntPtr.Zero;
 					throw new ApplicationException("Could not start the device.");
 				}
 				setExposure(a, 15);
+				base.Exposure = 15;
 				IsStarted = true;
                 Console.WriteLine("Sensor started reference: " + a.ToString());
 			}
@@ -204,6 +210,7 @@ namespace TELVAREN.VideoDev.Windows
 		{
 			IsStarted = false;
 			deleteReference(a);
+			a = IntPtr.Zero;
 			base.OnStopped(p);
 		}
 

@@ -194,11 +194,15 @@ namespace TELVAREN.VideoDev.Windows
                     {
                         while (IsTransmitting)
                         {
-                            if (Images.Count > 0)
+                            byte[] image = null;
+                            lock (Images)
+                                if (Images.Count > 0)
+                                    image = Images.Dequeue();
+                            if (image != null)
                             {
                                 unsafe
                                 {
-                                    fixed (byte* imgPtr = &Images.Dequeue()[0])
+                                    fixed (byte* imgPtr = &image[0])
                                     {
                                         OnNewFrame((IntPtr)imgPtr);
                                     }
@@ -208,7 +212,8 @@ namespace TELVAREN.VideoDev.Windows
                             Thread.Sleep(10);
                         }
 
-                        Images.Clear();
+                        lock (Images)
+                            Images.Clear();
 
                     });
 
@@ -236,7 +241,7 @@ namespace TELVAREN.VideoDev.Windows
             {
                 MyDevice.BulkInEndPt.TimeOut = 1000;
 
-                while (Buffer[0] != 0xff || Buffer[1] != 0x00 || Buffer[2] != 0x0f || Buffer[3] != 0x00 || Buffer[4] != 0xff)
+                while (IsTransmitting && (Buffer[0] != 0xff || Buffer[1] != 0x00 || Buffer[2] != 0x0f || Buffer[3] != 0x00 || Buffer[4] != 0xff))
                 {
                     CtrlEndPt.Target = CyUSB.CyConst.TGT_DEVICE;  // Target the device
                     CtrlEndPt.ReqType = CyUSB.CyConst.REQ_VENDOR;      // Set the req type to VENDOR
@@ -329,10 +334,12 @@ namespace TELVAREN.VideoDev.Windows
                     Console.WriteLine("log: " + Len.ToString());
                     if (Len >= SizeofBuffers)
                     {
-                        Images.Enqueue(bufarray[j]);
+                        lock (Images)
+                            Images.Enqueue(bufarray[j]);
 
                         bufarray[j] = new byte[SizeofBuffers];
-                        if (Images.Count >= 10) this.Images.Dequeue();
+                        lock (Images)
+                            if (Images.Count >= 10) this.Images.Dequeue();
                     }
                 }
                 MyDevice.BulkInEndPt.BeginDataXfer(ref bufov[j], ref bufarray[j], ref SizeofBuffers, ref IsoOvLapIn[j]);
@@ -383,7 +390,7 @@ namespace TELVAREN.VideoDev.Windows
                 {
                     MyDevice.BulkInEndPt.TimeOut = 1000;
 
-                    while (Buffer[0] != 0xff || Buffer[1] != 0x00 || Buffer[2] != 0x0f || Buffer[3] != 0x00 || Buffer[4] != 0xff)
+                    while (IsTransmitting && (Buffer[0] != 0xff || Buffer[1] != 0x00 || Buffer[2] != 0x0f || Buffer[3] != 0x00 || Buffer[4] != 0xff))
                     {
                         CtrlEndPt.Target = CyUSB.CyConst.TGT_DEVICE;  // Target the device
                         CtrlEndPt.ReqType = CyUSB.CyConst.REQ_VENDOR;      // Set the req type to VENDOR
@@ -427,7 +434,7 @@ namespace TELVAREN.VideoDev.Windows
                             {
                                 int offset = -1;
                                 MyDevice.BulkInEndPt.TimeOut = 1000;
-                                while (Buffer[0] != 0xff || Buffer[1] != 0x00 || Buffer[2] != 0x0f || Buffer[3] != 0x00 || Buffer[4] != 0xff)
+                                while (IsTransmitting && (Buffer[0] != 0xff || Buffer[1] != 0x00 || Buffer[2] != 0x0f || Buffer[3] != 0x00 || Buffer[4] != 0xff))
                                 {
                                     offset++;
 
@@ -462,9 +469,11 @@ namespace TELVAREN.VideoDev.Windows
 
                             if (!(size < FrameWidth * FrameHeight))
                             {
-                                Images.Enqueue(Buffer);
+                                lock (Images)
+                                    Images.Enqueue(Buffer);
                                 Buffer = new byte[Buffer.Length];
-                                if (Images.Count >= 10) this.Images.Dequeue();
+                                lock (Images)
+                                    if (Images.Count >= 10) this.Images.Dequeue();
                             }
                             else
                             {
@@ -596,7 +605,7 @@ namespace TELVAREN.VideoDev.Windows
 
                 byte[] buf = new byte[tlen];
                 error = MyDevice.ControlEndPt.XferData(ref buf, ref tlen) == true ? 0 : -1;
-                if (error < 0 || tlen < EEPROM_MAX_LEN) return 0;
+                if (error < 0 || tlen < EEPROM_MAX_LEN) return -1;
 
                 Marshal.Copy(buf, 0, new IntPtr(data + i), tlen);
             }

@@ -138,8 +138,11 @@ namespace TELVAREN.VideoDev.Windows {
 
         public override void Start() {
             if(CySensorWindowsVideoSource3.SensorNum > Index) {
-                m_id = createReference();
+                if(m_id == IntPtr.Zero)
+                    m_id = createReference();
                 if(!connectCamera(m_id, Index)) {
+                    deleteReference(m_id);
+                    m_id = IntPtr.Zero;
                     throw new ApplicationException("Could not initialize the device.");
                 }
 
@@ -151,6 +154,8 @@ namespace TELVAREN.VideoDev.Windows {
 
 
                 if(!start(m_id)) {
+                    deleteReference(m_id);
+                    m_id = IntPtr.Zero;
                     throw new ApplicationException("Could not start the device.");
                 }
 
@@ -169,6 +174,7 @@ namespace TELVAREN.VideoDev.Windows {
         protected override void OnStopped(IntPtr p) {
             this.IsStarted = false;
             deleteReference(m_id);
+            m_id = IntPtr.Zero;
             base.OnStopped(p);
         }
 

@@ -169,7 +169,7 @@ namespace TELVAREN.VideoDev.Windows {
             }
 
             if(type == ValueType.Relative) {
-                m_val = (int)(((double)(m_val - min) / (double)(max - min)) * 1000.0);
+                m_val = max > min ? (int)(((double)(m_val - min) / (double)(max - min)) * 1000.0) : 0;
             }
 
             return m_val;

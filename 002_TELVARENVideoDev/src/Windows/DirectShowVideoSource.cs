@@ -28,9 +28,11 @@ namespace TELVAREN.VideoDev.Windows {
 
         public DirectShowVideoSource(VideoDevice device)
             : this(device, ColorSpace.YUY2, true) {
-            iMaxHeight = 480;
-            iMaxWidth = 640;
-            iBpp = 16;
+            if(iMaxWidth == 0) {
+                iMaxHeight = 480;
+                iMaxWidth = 640;
+                iBpp = 16;
+            }
         }
 
         public int GetWidth() {
@@ -110,8 +112,10 @@ namespace TELVAREN.VideoDev.Windows {
                     if(!_graphSetupProperly) {
                         if(_supportedSDResolutionWidth <= v.BmiHeader.Width)
                             _supportedSDResolutionWidth = v.BmiHeader.Width;
-                        else
+                        else {
+                            DsUtils.FreeAMMediaType(mediaType);
                             continue;
+                        }
                     }
 
                     if(v.BmiHeader.Width == _supportedSDResolutionWidth) {
@@ -152,6 +156,7 @@ namespace TELVAREN.VideoDev.Windows {
 
         private void SetupGraph(DsDevice dev, bool hdOn) {
             int hr = 0;
+            if(m_FilterGraph != null && Marshal.IsComObject(m_FilterGraph)) Marshal.ReleaseComObject(m_FilterGraph);
             m_FilterGraph = new FilterGraph() as IFilterGraph2;
             m_mediaCtrl = m_FilterGraph as IMediaControl;
             m_MediaEvent = m_FilterGraph as IMediaEvent;
@@ -209,7 +214,7 @@ namespace TELVAREN.VideoDev.Windows {
                 _graphSetupProperly = true;
             }
             catch {
-                if(!_maxResolutionReached) {
+                if(!_maxResolutionReached && !hdOn) { // only the SD path has a smaller size to retry with
                     _graphSetupProperly = false;
                 }
                 else {
@@ -255,7 +260,7 @@ namespace TELVAREN.VideoDev.Windows {
                     DsError.ThrowExceptionForHR(videoStreamConfig.SetFormat(media));
                 }
                 catch {
-                    throw new Exception();
+                    throw;
                 }
             }
             finally {
@@ -268,6 +273,7 @@ namespace TELVAREN.VideoDev.Windows {
             DsError.ThrowExceptionForHR(sampGrabber.GetConnectedMediaType(media));
 
             if((media.formatType != FormatType.VideoInfo) || (media.formatPtr == IntPtr.Zero)) {
+                DsUtils.FreeAMMediaType(media);
                 throw new NotSupportedException("Unknown Grabber Media Format");
             }
 
@@ -336,6 +342,10 @@ namespace TELVAREN.VideoDev.Windows {
                 if(Marshal.IsComObject(m_FilterGraph)) Marshal.ReleaseComObject(m_FilterGraph);
                 m_FilterGraph = null;
             }
+            if(buffer != IntPtr.Zero) {
+                Marshal.FreeCoTaskMem(buffer);
+                buffer = IntPtr.Zero;
+            }
 
             GC.Collect();
         }
@@ -348,7 +358,9 @@ namespace TELVAREN.VideoDev.Windows {
         }
 
         int DirectShowLib.ISampleGrabberCB.BufferCB(double SampleTime, IntPtr pBuffer, int BufferLen) {
-            buffer = pBuffer;
+            if(buffer == IntPtr.Zero)
+                buffer = Marshal.AllocCoTaskMem(BufferLen);
+            CopyMemory(buffer, pBuffer, (uint)BufferLen);
             IsFrameNew = true;
 
             if(NewFrame != null)
