@@ -121,7 +121,7 @@ namespace VirtualHID
             }
             try
             {
-                if ((x < 0) || (y < 0) || (x > MaxSize) || (y > MaxSize))
+                if ((x < 0) || (y < 0) || (x > ScreenWidth) || (y > ScreenHeight))
                     return;
 
                 int HID_X = Convert.ToUInt16(Math.Round(x / XRatio));
