@@ -126,24 +126,24 @@ namespace TELVAREN.EyeRIS.Facade
                 List<List<Halo>> pointlist = new List<List<Halo>>();
                 if (re != HaloResult.UserResetPending && re != HaloResult.Waiting)
                 {
-                    for (int points1Idx = 0; points1Idx < fullSize; points1Idx++)
+                    for (int groupIdx = 0; groupIdx < fullSize; groupIdx++)
                     {
-                        var points3 = new List<Halo>();
+                        var group = new List<Halo>();
 
-                        for (int points2Idx = 0; points2Idx < maxGroupSize; points2Idx++)
+                        for (int pointIdx = 0; pointIdx < maxGroupSize; pointIdx++)
                         {
 
-                            if (*(points[points1Idx][points2Idx] + 0) == -1 ||
-                                *(points[points1Idx][points2Idx] + 1) == -1)
+                            if (*(points[groupIdx][pointIdx] + 0) == -1 ||
+                                *(points[groupIdx][pointIdx] + 1) == -1)
                             {
                                 continue;
                             }
-                            points3.Add(new Halo(*(points[points1Idx][points2Idx] + 0),
-                                                 *(points[points1Idx][points2Idx] + 1),
-                                                 *(points[points1Idx][points2Idx] + 2)));
+                            group.Add(new Halo(*(points[groupIdx][pointIdx] + 0),
+                                               *(points[groupIdx][pointIdx] + 1),
+                                               *(points[groupIdx][pointIdx] + 2)));
                         }
 
-                        pointlist.Add(points3);
+                        pointlist.Add(group);
                     }
                 }
                 if ((LastResult == HaloResult.Halo || LastResult == HaloResult.MinorDisturbance) && re == HaloResult.Ok)
@@ -154,7 +154,7 @@ namespace TELVAREN.EyeRIS.Facade
                 {
                     if (OkCount <= 0)
                     {
-                        this.HaloDetected(this, pointlist, (HaloResult)re, SensorIdx);
+                        this.HaloDetected(this, pointlist, re, SensorIdx);
                         OkCount = 0;
                     }
                     else

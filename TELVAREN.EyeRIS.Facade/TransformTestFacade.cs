@@ -72,9 +72,9 @@ namespace TELVAREN.EyeRIS.Facade
 
         public unsafe List<List<EVector>> GetDestinationGrid()
         {
-            List<List<EVector>> sourceGrid = new List<List<EVector>>();
+            List<List<EVector>> destinationGrid = new List<List<EVector>>();
             int gCount;
-            double* sGrid = GetDestinationTestGrid(TransformRef, &gCount);
+            double* grid = GetDestinationTestGrid(TransformRef, &gCount);
 
             int idxMap = 0;
             for (int i = 0; i < gCount; i++)
@@ -82,20 +82,20 @@ namespace TELVAREN.EyeRIS.Facade
                 List<EVector> gridRect = new List<EVector>();
                 for (int j = 0; j < 4; j++)
                 {
-                    gridRect.Add(new EVector(sGrid[idxMap], sGrid[idxMap + 1]));
+                    gridRect.Add(new EVector(grid[idxMap], grid[idxMap + 1]));
                     idxMap += 2;
                 }
-                sourceGrid.Add(gridRect);
+                destinationGrid.Add(gridRect);
             }
-            return sourceGrid;
+            return destinationGrid;
         }
 
 
         public unsafe List<List<EVector>> GetHitAreaGrid()
         {
-            List<List<EVector>> sourceGrid = new List<List<EVector>>();
+            List<List<EVector>> hitAreaGrid = new List<List<EVector>>();
             int gCount;
-            double* sGrid = GetHitAreaTestGrid(TransformRef, &gCount);
+            double* grid = GetHitAreaTestGrid(TransformRef, &gCount);
 
             int idxMap = 0;
             for (int i = 0; i < gCount; i++)
@@ -103,12 +103,12 @@ namespace TELVAREN.EyeRIS.Facade
                 List<EVector> gridRect = new List<EVector>();
                 for (int j = 0; j < 4; j++)
                 {
-                    gridRect.Add(new EVector(sGrid[idxMap], sGrid[idxMap + 1]));
+                    gridRect.Add(new EVector(grid[idxMap], grid[idxMap + 1]));
                     idxMap += 2;
                 }
-                sourceGrid.Add(gridRect);
+                hitAreaGrid.Add(gridRect);
             }
-            return sourceGrid;
+            return hitAreaGrid;
         }
 
         #endregion Methods

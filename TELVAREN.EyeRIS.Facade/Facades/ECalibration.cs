@@ -16,7 +16,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
     {
         #region fields
 
-        protected static readonly ILog log = LogManager.GetLogger(typeof(TELVAREN.EyeRIS.Facade.Facades.ECalibration));
+        protected static readonly ILog log = LogManager.GetLogger(typeof(ECalibration));
 
         private IList<EVector> _SourcePoints;
 
@@ -263,8 +263,8 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                     sw.WriteLine(MarginYRatio);
                     sw.WriteLine(ShiftXRatio);
                     sw.WriteLine(ShiftYRatio);
-                    sw.WriteLine("" + 640);
-                    sw.WriteLine("" + 480);
+                    sw.WriteLine(640);
+                    sw.WriteLine(480);
                     foreach (EVector v in SourcePoints)
                     {
                         sw.WriteLine(v.X);

@@ -18,9 +18,9 @@ namespace TELVAREN.EyeRIS.Facade.Facades
         int _AntiFlickerRepeat = 0;
         IList<IBlobEmitter> Sensors;
 
-        Dictionary<int, EVector> IPos = new Dictionary<int, EVector>();
-        Dictionary<int, int> MId = new Dictionary<int, int>();
-        Dictionary<int, int> MId2 = new Dictionary<int, int>();
+        Dictionary<int, EVector> Positions = new Dictionary<int, EVector>();
+        Dictionary<int, int> OriginalIds = new Dictionary<int, int>();
+        Dictionary<int, int> DuplicateIds = new Dictionary<int, int>();
         Dictionary<int, int> BlobToSensor = new Dictionary<int, int>();
         bool Mutex = true;
         double Tolerance = GlobalSettings.GetInstance().EdgeTolerance; //percentage of the screen width for offset between calibration and point down
@@ -172,7 +172,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
         {
             get
             {
-                return TELVAREN.EyeRIS.Facade.Helpers.BoardModel.J60;
+                return BoardModel.J60;
             }
         }
 
@@ -300,7 +300,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                 {
                     IB.IsWhiteboard = value;
                 }
-                base.IsWhiteboard = value; ;
+                base.IsWhiteboard = value;
             }
         }
 
@@ -464,20 +464,20 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                 {
                     while (!Mutex)
                     {
-                        System.Threading.Thread.Sleep(2);
+                        Thread.Sleep(2);
                     }
                     Mutex = false;
-                    if (IPos.ContainsKey(args.Blob.ID)) IPos.Remove(args.Blob.ID);
-                    if (MId2.ContainsKey(args.Blob.ID)) MId2.Remove(args.Blob.ID);
-                    if (MId.ContainsKey(args.Blob.ID))
+                    if (Positions.ContainsKey(args.Blob.ID)) Positions.Remove(args.Blob.ID);
+                    if (DuplicateIds.ContainsKey(args.Blob.ID)) DuplicateIds.Remove(args.Blob.ID);
+                    if (OriginalIds.ContainsKey(args.Blob.ID))
                     {
-                        int o = MId[args.Blob.ID];
-                        MId.Remove(args.Blob.ID);
+                        int o = OriginalIds[args.Blob.ID];
+                        OriginalIds.Remove(args.Blob.ID);
                         args.Blob.ID = o;
                     }
-                    if (!MId.ContainsValue(args.Blob.ID))
+                    if (!OriginalIds.ContainsValue(args.Blob.ID))
                     {
-                        if (IsWithinClibration(args.Blob))
+                        if (IsWithinCalibration(args.Blob))
                         {
                             OnBlobUp(args);
                         }
@@ -515,16 +515,16 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                 {
                     while (!Mutex)
                     {
-                        System.Threading.Thread.Sleep(2);
+                        Thread.Sleep(2);
                     }
                     Mutex = false;
 
-                    if (IPos.ContainsKey(args.Blob.ID)) IPos[args.Blob.ID] = args.Blob.FilteredCenter;
-                    if (IsWithinClibration(args.Blob))
+                    if (Positions.ContainsKey(args.Blob.ID)) Positions[args.Blob.ID] = args.Blob.FilteredCenter;
+                    if (IsWithinCalibration(args.Blob))
                     {
-                        if (MId2.ContainsKey(args.Blob.ID) && IPos.ContainsKey(MId2[args.Blob.ID]))
+                        if (DuplicateIds.ContainsKey(args.Blob.ID) && Positions.ContainsKey(DuplicateIds[args.Blob.ID]))
                         {
-                            EVector a = IPos[MId2[args.Blob.ID]];
+                            EVector a = Positions[DuplicateIds[args.Blob.ID]];
                             EVector c = args.Blob.FilteredCenter;
                             EVector b = new EVector((a.X + c.X) / 2, (a.Y + c.Y) / 2);
                             double t = 0.5;
@@ -533,7 +533,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                             args.Blob.FilteredCenterY = Math.Pow(1 - t, 2) * a.Y + 2 * (1 - t) * t * b.Y + Math.Pow(t, 2) * c.Y;
                         }
 
-                        if (MId.ContainsKey(args.Blob.ID)) args.Blob.ID = MId[args.Blob.ID];
+                        if (OriginalIds.ContainsKey(args.Blob.ID)) args.Blob.ID = OriginalIds[args.Blob.ID];
                         OnBlobMove(args);
                     }
 
@@ -566,35 +566,35 @@ namespace TELVAREN.EyeRIS.Facade.Facades
                 {
                     while (!Mutex)
                     {
-                        System.Threading.Thread.Sleep(2);
+                        Thread.Sleep(2);
                     }
                     Mutex = false;
 
-                    foreach (int k in IPos.Keys)
+                    foreach (int k in Positions.Keys)
                     {
                         if (BlobToSensor.ContainsKey(k) && BlobToSensor[k] == BlobToSensor[args.Blob.ID]) continue;
-                        EVector p = IPos[k];
+                        EVector p = Positions[k];
                         if ((p - args.Blob.FilteredCenter).Length <= Tolerance * s.Calibration.ScreenWidth)
                         {
                             int e = k;
-                            if (MId.ContainsKey(k)) e = MId[k];
-                            if (!MId.ContainsKey(args.Blob.ID))
+                            if (OriginalIds.ContainsKey(k)) e = OriginalIds[k];
+                            if (!OriginalIds.ContainsKey(args.Blob.ID))
                             {
-                                MId.Add(args.Blob.ID, e);
+                                OriginalIds.Add(args.Blob.ID, e);
                             }
-                            if (!MId2.ContainsKey(k))
+                            if (!DuplicateIds.ContainsKey(k))
                             {
-                                MId2.Add(k, args.Blob.ID);
+                                DuplicateIds.Add(k, args.Blob.ID);
                             }
                             break;
                         }
                     }
 
 
-                    if (!IPos.ContainsKey(args.Blob.ID)) IPos.Add(args.Blob.ID, args.Blob.FilteredCenter);
-                    if (!MId.ContainsKey(args.Blob.ID))
+                    if (!Positions.ContainsKey(args.Blob.ID)) Positions.Add(args.Blob.ID, args.Blob.FilteredCenter);
+                    if (!OriginalIds.ContainsKey(args.Blob.ID))
                     {
-                        if (IsWithinClibration(args.Blob))
+                        if (IsWithinCalibration(args.Blob))
                         {
                             OnBlobDown(args);
                         }
@@ -644,7 +644,7 @@ namespace TELVAREN.EyeRIS.Facade.Facades
         #region PRIVATE METHODS
 
         
-        bool IsWithinClibration(Blob b)
+        bool IsWithinCalibration(Blob b)
         {
             if (b != null && b.SensorID < Sensors.Count)
             {

@@ -459,22 +459,22 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
                                 }
                                 break;
                             case 3:
-                                this._OffSetCorrXShiftRatioLeft = (double)val;
+                                this._OffSetCorrXShiftRatioLeft = val;
                                 break;
                             case 4:
-                                this._OffSetCorrXShiftRatioRight = (double)val;
+                                this._OffSetCorrXShiftRatioRight = val;
                                 break;
                             case 5:
-                                this._OffSetCorrCenterX = (double)val;
+                                this._OffSetCorrCenterX = val;
                                 break;
                             case 6:
-                                this._OffSetCorrCenterY = (double)val;
+                                this._OffSetCorrCenterY = val;
                                 break;
                             case 7:
-                                this._OffSetCorrYShiftRatioTop = (double)val;
+                                this._OffSetCorrYShiftRatioTop = val;
                                 break;
                             case 8:
-                                this._OffSetCorrYShiftRatioBottom = (double)val;                                
+                                this._OffSetCorrYShiftRatioBottom = val;                                
                                 break;
                             case 9:
                                 switch ((InterfaceSelector)((int)val))
@@ -507,7 +507,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
             }
             else
             {
-                //新增功能：此时，手指方案的初始输入设为：Finger
+                //without a config the input starts as Finger
                 this._Input = EInputType.Finger;
                 isExternalHid = false;
             }
@@ -632,7 +632,6 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
             //After that get the internal config base path of the selected camera, in order to load it:
             string config_path = this.InternalConfigBasePath + "/" + GlobalSettings.InternalConfigName;
             Console.WriteLine("Loading internal config from: " + config_path);
-            OS auto_type_os = OSHelper.GetCurrentOS();
             if (File.Exists(config_path))
             {
                 i = 0;
@@ -646,7 +645,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
                         bool number = ConvertToDouble(line, out line, out val);
                         Console.WriteLine(" convert to double result: " + number + " for line: " + line);
 
-                        if (auto_type_os == OS.Unix || auto_type_os == OS.Unknown)
+                        if (CurrentOS == OS.Unix || CurrentOS == OS.Unknown)
                             line = line.Replace('\\','/');
                         switch (i)
                         {
@@ -1110,7 +1109,7 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
                 if (!Directory.Exists(GlobalSettings.ExternalConfigBasePath))
                     Directory.CreateDirectory(GlobalSettings.ExternalConfigBasePath);
 
-                using (StreamWriter writer = new StreamWriter(new FileStream(GlobalSettings.ExternalConfigBasePath + "/config", FileMode.Create)))
+                using (StreamWriter writer = new StreamWriter(new FileStream(GlobalSettings.ExternalConfigBasePath + "/" + GlobalSettings.ExternalConfigName, FileMode.Create)))
                 {
                     writer.WriteLine("Is AutoStart: " + this._IsAutoStart);
                     writer.WriteLine("Hid Mode: " + (int)this._CurrentHidMode);

@@ -34,12 +34,12 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
             {
                 string line = "";
                 using (
-                    StreamReader sw = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read)))
+                    StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read)))
                 {
 
                     var vector = new EVector();
                     int counter = 0;
-                    while ((line = sw.ReadLine()) != null)
+                    while ((line = reader.ReadLine()) != null)
                     {
                         double currentValue;
                         if (Double.TryParse(line.Replace(",", ".").Trim(), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out currentValue))
@@ -80,11 +80,11 @@ namespace TELVAREN.EyeRIS.Facade.Helpers
 
             var result = new List<double>();
 
-            using (StreamReader sw = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read)))
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read)))
             {
                 string line;
 
-                while ((line = sw.ReadLine()) != null)
+                while ((line = reader.ReadLine()) != null)
                 {
                     double currentValue;
 
