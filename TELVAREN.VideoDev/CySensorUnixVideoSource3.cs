@@ -178,7 +178,7 @@ namespace TELVAREN.VideoDev
 
         public override bool SetWindow(int x, int y, int width, int height)
         {
-            return setWindow(Ref, x, y, width, height); ;
+            return setWindow(Ref, x, y, width, height);
         }
 
         public override void setMinWindow(int width, int height)

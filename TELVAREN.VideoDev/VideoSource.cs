@@ -126,7 +126,7 @@ namespace TELVAREN.VideoDev
 
                         case DeviceModel.E2:
 
-                            return TELVAREN.VideoDev.Windows.CySensorWindowsVideoSource.SensorNum;
+                            return Windows.CySensorWindowsVideoSource.SensorNum;
 
                         case DeviceModel.E3:
 
@@ -342,7 +342,7 @@ namespace TELVAREN.VideoDev
                     throw new ApplicationException("Could not load data from EEPROM!");
                 }
             }
-            IList<double> device_data = new List<double>();
+            IList<double> values = new List<double>();
             byte[] deviceData = new byte[count * 8 + 16];
 
             fixed (byte* ptr = &deviceData[0])
@@ -356,7 +356,7 @@ namespace TELVAREN.VideoDev
                         br.ReadInt32();
                         while (i < count && br.BaseStream.Length > br.BaseStream.Position)
                         {
-                            device_data.Add(br.ReadDouble());
+                            values.Add(br.ReadDouble());
                             i++;
                         }
                     }
@@ -366,7 +366,7 @@ namespace TELVAREN.VideoDev
                     throw new ApplicationException("Could not load data from EEPROM!");
                 }
             }
-            return device_data;
+            return values;
         }
 
 

@@ -29,7 +29,7 @@ namespace TELVAREN.VideoDev.Linux
         }
 
         /// <param name="val">
-        /// Is relative is false, sets directly. Otherwise, val termasults between 0-1000
+        /// If type is Absolute, sets val directly. Otherwise, val is between 0 and 1000
         /// </param>
         public override int SetPropertyValue(Enums.PropertyValue propId, int val, ValueType type)
         {
@@ -39,7 +39,7 @@ namespace TELVAREN.VideoDev.Linux
             int max = GetPropertyValue(propId, Enums.PropertyType.Maximum);
             if (type == ValueType.Relative)
             {
-                val = (int)(min + (max - min) * (double)(val / 1000.0));
+                val = (int)(min + (max - min) * (val / 1000.0));
             }
 
             if (val < min)
@@ -64,7 +64,7 @@ namespace TELVAREN.VideoDev.Linux
             {
                 int min = GetPropertyValue(propId, Enums.PropertyType.Minimum);
                 int max = GetPropertyValue(propId, Enums.PropertyType.Maximum);
-                val = max > min ? (int)(((double)(val - min) / (double)(max - min)) * 1000.0) : 0;
+                val = max > min ? (int)(((double)(val - min) / (max - min)) * 1000.0) : 0;
 
             }
 

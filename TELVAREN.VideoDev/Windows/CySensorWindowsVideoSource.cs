@@ -73,13 +73,13 @@ namespace TELVAREN.VideoDev.Windows
 		[DllImport("CySensor.dll", CallingConvention = CallingConvention.Cdecl)]
 		private static extern int getLastError(IntPtr r);
 
-		private IntPtr a;
+		private IntPtr Ref;
 
 		public override int LastError
 		{
 			get
 			{
-				return a == IntPtr.Zero ? 0 : getLastError(a);
+				return Ref == IntPtr.Zero ? 0 : getLastError(Ref);
 			}
 		}
 
@@ -87,10 +87,10 @@ namespace TELVAREN.VideoDev.Windows
 		{
 			get
 			{
-				if (a == IntPtr.Zero)
-					a = createReference();
+				if (Ref == IntPtr.Zero)
+					Ref = createReference();
 
-				return isConnected(a);
+				return isConnected(Ref);
 			}
 		}
 
@@ -151,7 +151,7 @@ namespace TELVAREN.VideoDev.Windows
 		public string GetName()
 		{
 			StringBuilder s = new StringBuilder(100);
-			getName(a, s);
+			getName(Ref, s);
 			return s.ToString();
 		}
 
@@ -159,43 +159,43 @@ namespace TELVAREN.VideoDev.Windows
 		{
 			if (SensorNum > Index)
 			{
-				if (a == IntPtr.Zero)
-					a = createReference();
-				Console.WriteLine(" reference: " + a.ToString());
+				if (Ref == IntPtr.Zero)
+					Ref = createReference();
+				Console.WriteLine(" reference: " + Ref.ToString());
 				ImageCb = new ImageGrabbedCB(ImageGrabbed);
-				setCallback(a, Marshal.GetFunctionPointerForDelegate(ImageCb), IntPtr.Zero);
+				setCallback(Ref, Marshal.GetFunctionPointerForDelegate(ImageCb), IntPtr.Zero);
 
 				SensStoppedCB = new SensorStoppedCB(OnStopped);
-				setStoppedCallback(a, Marshal.GetFunctionPointerForDelegate(SensStoppedCB), IntPtr.Zero);
+				setStoppedCallback(Ref, Marshal.GetFunctionPointerForDelegate(SensStoppedCB), IntPtr.Zero);
 
 				//now initialize our device
-				if (!initialize(a, Index))
+				if (!initialize(Ref, Index))
 				{
-					deleteReference(a);
-					a = IntPtr.Zero;
+					deleteReference(Ref);
+					Ref = IntPtr.Zero;
 					throw new ApplicationException("Could not initialize the device.");
 				}
 
 				//start our device
-				if (!start(a))
+				if (!start(Ref))
 				{
-					deleteReference(a);
-					a = IntPtr.Zero;
+					deleteReference(Ref);
+					Ref = IntPtr.Zero;
 					throw new ApplicationException("Could not start the device.");
 				}
-				setExposure(a, 15);
+				setExposure(Ref, 15);
 				base.Exposure = 15;
 				IsStarted = true;
-                Console.WriteLine("Sensor started reference: " + a.ToString());
+                Console.WriteLine("Sensor started reference: " + Ref.ToString());
 			}
 		}
 
 		public override void Stop()
 		{
-			if (a != IntPtr.Zero && IsStarted)
+			if (Ref != IntPtr.Zero && IsStarted)
 			{
 				//stop our device
-				if (!stop(a))
+				if (!stop(Ref))
 				{
 					throw new ApplicationException("Disconnecting device was not successful!");
 				}
@@ -209,26 +209,26 @@ namespace TELVAREN.VideoDev.Windows
 		protected override void OnStopped(IntPtr p)
 		{
 			IsStarted = false;
-			deleteReference(a);
-			a = IntPtr.Zero;
+			deleteReference(Ref);
+			Ref = IntPtr.Zero;
 			base.OnStopped(p);
 		}
 
 		public unsafe IntPtr GetImage()
 		{
-			return new IntPtr(getImage(a));
+			return new IntPtr(getImage(Ref));
 		}
 
 		public override void SwitchFilter(bool b)
 		{
-			if (a != IntPtr.Zero && IsStarted)
-				switchFilter(a, b);
+			if (Ref != IntPtr.Zero && IsStarted)
+				switchFilter(Ref, b);
 		}
 
 		public void SetExposure(int exp)
 		{
-			if (a != IntPtr.Zero && IsStarted)
-				setExposure(a, exp);
+			if (Ref != IntPtr.Zero && IsStarted)
+				setExposure(Ref, exp);
 		}
 
 		public static int GetCount()
@@ -238,40 +238,40 @@ namespace TELVAREN.VideoDev.Windows
 
 		protected override unsafe int SaveEEPROM(byte* data, int length)
 		{
-            if (a != IntPtr.Zero && IsStarted)
-			    return saveEEPROM(a, new IntPtr(data), length);
+            if (Ref != IntPtr.Zero && IsStarted)
+			    return saveEEPROM(Ref, new IntPtr(data), length);
 			else
 				return 0;
 		}
 
 		protected override unsafe int LoadEEPROM(byte* data, int length)
 		{
-            if (a != IntPtr.Zero && IsStarted)
-                return loadEEPROM(a, new IntPtr(data), length);
+            if (Ref != IntPtr.Zero && IsStarted)
+                return loadEEPROM(Ref, new IntPtr(data), length);
 			else
 				return 0;
 		}
 
 		public override bool WriteI2C(byte addr, ushort value)
 		{
-			if (a != IntPtr.Zero && IsStarted)
-				return writeI2C(a, addr, value);
+			if (Ref != IntPtr.Zero && IsStarted)
+				return writeI2C(Ref, addr, value);
 			else
 				return false;
 		}
 
 		public override bool SetWindow(int x, int y, int width, int height)
 		{
-			if (a != IntPtr.Zero && IsStarted)
-				return setWindow(a, x, y, width, height);
+			if (Ref != IntPtr.Zero && IsStarted)
+				return setWindow(Ref, x, y, width, height);
 			else
 				return false;
 		}
 
         public override void SetRobustMode(RobustLevel level)
         {
-            if (a != IntPtr.Zero && IsStarted)
-                setRobustMode(a, (int)level);
+            if (Ref != IntPtr.Zero && IsStarted)
+                setRobustMode(Ref, (int)level);
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

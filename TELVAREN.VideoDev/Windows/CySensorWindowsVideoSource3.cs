@@ -75,18 +75,18 @@ namespace TELVAREN.VideoDev.Windows {
         [DllImport("CySensor_v3.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void setTouchMode(IntPtr r, bool isTouch);
 
-        private IntPtr m_id;
+        private IntPtr Ref;
 
         public override int LastError {
-            get { return (m_id == IntPtr.Zero) ? 0 : getLastError(m_id); }
+            get { return (Ref == IntPtr.Zero) ? 0 : getLastError(Ref); }
         }
 
         public override bool IsConnected {
             get {
                 if(IsStarted) {
-                    if(m_id == IntPtr.Zero)
-                        m_id = createReference();
-                    return isConnected(m_id);
+                    if(Ref == IntPtr.Zero)
+                        Ref = createReference();
+                    return isConnected(Ref);
                 }
                 else
                     return false;
@@ -98,8 +98,8 @@ namespace TELVAREN.VideoDev.Windows {
             set {
                 base.Exposure = value;
                 // if this plugin is running, set the new exposure value
-                if(m_id != IntPtr.Zero && IsStarted)
-                    setExposure(m_id, value);
+                if(Ref != IntPtr.Zero && IsStarted)
+                    setExposure(Ref, value);
             }
         }
 
@@ -108,8 +108,8 @@ namespace TELVAREN.VideoDev.Windows {
             set {
                 base.Gain = value;
                 // if this plugin is running, set the new gain value
-                if(m_id != IntPtr.Zero && IsStarted)
-                    setGain(m_id, value);
+                if(Ref != IntPtr.Zero && IsStarted)
+                    setGain(Ref, value);
             }
         }
 
@@ -132,30 +132,30 @@ namespace TELVAREN.VideoDev.Windows {
         }
 
         public override void SwitchFilter(bool b) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                switchFilter(m_id, b);
+            if(Ref != IntPtr.Zero && IsStarted)
+                switchFilter(Ref, b);
         }
 
         public override void Start() {
             if(CySensorWindowsVideoSource3.SensorNum > Index) {
-                if(m_id == IntPtr.Zero)
-                    m_id = createReference();
-                if(!connectCamera(m_id, Index)) {
-                    deleteReference(m_id);
-                    m_id = IntPtr.Zero;
+                if(Ref == IntPtr.Zero)
+                    Ref = createReference();
+                if(!connectCamera(Ref, Index)) {
+                    deleteReference(Ref);
+                    Ref = IntPtr.Zero;
                     throw new ApplicationException("Could not initialize the device.");
                 }
 
                 ImageCb = new ImageGrabbedCB(ImageGrabbed);
-                setCallback(m_id, Marshal.GetFunctionPointerForDelegate(ImageCb), IntPtr.Zero);
+                setCallback(Ref, Marshal.GetFunctionPointerForDelegate(ImageCb), IntPtr.Zero);
 
                 SensStoppedCB = new SensorStoppedCB(OnStopped);
-                setStoppedCallback(m_id, Marshal.GetFunctionPointerForDelegate(SensStoppedCB), IntPtr.Zero);
+                setStoppedCallback(Ref, Marshal.GetFunctionPointerForDelegate(SensStoppedCB), IntPtr.Zero);
 
 
-                if(!start(m_id)) {
-                    deleteReference(m_id);
-                    m_id = IntPtr.Zero;
+                if(!start(Ref)) {
+                    deleteReference(Ref);
+                    Ref = IntPtr.Zero;
                     throw new ApplicationException("Could not start the device.");
                 }
 
@@ -164,8 +164,8 @@ namespace TELVAREN.VideoDev.Windows {
         }
 
         public override void Stop() {
-            if(m_id != IntPtr.Zero && IsStarted) {
-                if(!stop(m_id)) {
+            if(Ref != IntPtr.Zero && IsStarted) {
+                if(!stop(Ref)) {
                     throw new ApplicationException("Disconnecting device was not successful!");
                 }
             }
@@ -173,74 +173,74 @@ namespace TELVAREN.VideoDev.Windows {
 
         protected override void OnStopped(IntPtr p) {
             this.IsStarted = false;
-            deleteReference(m_id);
-            m_id = IntPtr.Zero;
+            deleteReference(Ref);
+            Ref = IntPtr.Zero;
             base.OnStopped(p);
         }
 
         protected override unsafe int LoadEEPROM(byte* data, int length) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                return loadEEPROM(m_id, data, length);
+            if(Ref != IntPtr.Zero && IsStarted)
+                return loadEEPROM(Ref, data, length);
             else
                 return 0;
         }
 
         protected override unsafe int SaveEEPROM(byte* data, int length) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                return saveEEPROM(m_id, data, length);
+            if(Ref != IntPtr.Zero && IsStarted)
+                return saveEEPROM(Ref, data, length);
             else
                 return 0;
         }
 
         public override bool WriteI2C(byte addr, ushort value) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                return writeI2C(m_id, addr, value);
+            if(Ref != IntPtr.Zero && IsStarted)
+                return writeI2C(Ref, addr, value);
             else
                 return false;
         }
 
         public ushort ReadI2C(byte addr) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                return readI2C(m_id, addr);
+            if(Ref != IntPtr.Zero && IsStarted)
+                return readI2C(Ref, addr);
             else
                 return 0;
         }
 
         public override bool SetWindow(int x, int y, int width, int height) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                return setWindow(m_id, x, y, width, height);
+            if(Ref != IntPtr.Zero && IsStarted)
+                return setWindow(Ref, x, y, width, height);
             else
                 return false;
         }
 
         public override void SetBinning(int rowBinning, int colBinning) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                setBinning(m_id, rowBinning, colBinning);
+            if(Ref != IntPtr.Zero && IsStarted)
+                setBinning(Ref, rowBinning, colBinning);
         }
 
         public override void setMinWindow(int width, int height) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                setMinWindow(m_id, width, height);
+            if(Ref != IntPtr.Zero && IsStarted)
+                setMinWindow(Ref, width, height);
         }
         
         public override void setLaser(bool on) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                setLaser(m_id, on);
+            if(Ref != IntPtr.Zero && IsStarted)
+                setLaser(Ref, on);
         }
         
         public override void setTouchMode(bool isTouch) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                setTouchMode(m_id, isTouch);
+            if(Ref != IntPtr.Zero && IsStarted)
+                setTouchMode(Ref, isTouch);
         }
 
         public override void SetRobustMode(RobustLevel level) {
-            if(m_id != IntPtr.Zero && IsStarted)
-                setRobustMode(m_id, (int)level);
+            if(Ref != IntPtr.Zero && IsStarted)
+                setRobustMode(Ref, (int)level);
         }
 
         public override int GetBatchId() {
-            if(m_id != IntPtr.Zero && IsStarted)
-                return getBatchId(m_id);
+            if(Ref != IntPtr.Zero && IsStarted)
+                return getBatchId(Ref);
             else
                 return 0;
         }

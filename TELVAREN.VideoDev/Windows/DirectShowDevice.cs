@@ -55,7 +55,7 @@ namespace TELVAREN.VideoDev.Windows {
             if(devicePath.Split(charSeparators).Length > 1)
                 return devicePath.Split(charSeparators)[1];
             else
-                return (string)devicePath;
+                return devicePath;
 
         }
 
@@ -169,7 +169,7 @@ namespace TELVAREN.VideoDev.Windows {
             }
 
             if(type == ValueType.Relative) {
-                m_val = max > min ? (int)(((double)(m_val - min) / (double)(max - min)) * 1000.0) : 0;
+                m_val = max > min ? (int)(((double)(m_val - min) / (max - min)) * 1000.0) : 0;
             }
 
             return m_val;

@@ -20,14 +20,14 @@ namespace TELVAREN.VideoDev.Windows {
             try {
                 IID_IBaseFilter = new Guid("56a86895-0ad4-11ce-b03a-0020af0ba770");
                 
-                DsDevice[] classAudDevices = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
+                DsDevice[] inputDevices = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
 
-                if(classAudDevices != null) {
-                    VideoDevice[] devices = new VideoDevice[classAudDevices.Length];
-                    for(int i = 0; i < classAudDevices.Length; i++) {
+                if(inputDevices != null) {
+                    VideoDevice[] devices = new VideoDevice[inputDevices.Length];
+                    for(int i = 0; i < inputDevices.Length; i++) {
                         try {
-                            if(classAudDevices[i] != null && classAudDevices[i].Name != null && classAudDevices[i].DevicePath != null)
-                                devices[i] = new DirectShowDevice(classAudDevices[i], i, classAudDevices[i].Name, classAudDevices[i].DevicePath.ToString());
+                            if(inputDevices[i] != null && inputDevices[i].Name != null && inputDevices[i].DevicePath != null)
+                                devices[i] = new DirectShowDevice(inputDevices[i], i, inputDevices[i].Name, inputDevices[i].DevicePath.ToString());
                         }
                         catch(Exception) { }
                     }
